@@ -6,6 +6,7 @@ public enum FileLoggerLevel
   None = 0,
   Error = 1,
   Important = 2,
+  Info = Important,
   Verbose = 4,
 }
 public class BaseSettings

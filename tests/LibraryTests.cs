@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+using zaltania.SageMCTuner.Lib;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace zaltania.SageMCTuner.Tests
+{
+	public class LibraryTests
+	{
+		// Where BaseSettings.Load reads in this process
+		public const string SettingsKey = "SOFTWARE\\Wow6432Node\\zaltania\\SageMCTuner";
+
+		[Fact]
+		public void SettingsLoadDefaultsAndRegistryOverrides()
+		{
+			BaseSettings defaults = new BaseSettings();
+			Assert.Equal(5, defaults.Handicap);
+			Assert.False(defaults.PublishGraph);
+			Assert.Equal(FileLoggerLevel.Error | FileLoggerLevel.Important, defaults.LogLevel);
+
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+			{
+				key.SetValue("MaxWait", 45);
+				try
+				{
+					BaseSettings loaded = new BaseSettings();
+					Assert.Equal(45, loaded.MaxWait);
+					Assert.Contains("MaxWait = 45", loaded.ToString());
+				}
+				finally
+				{
+					key.DeleteValue("MaxWait");
+				}
+			}
+		}
+
+		[Fact]
+		public void LogWritesEnabledLevelsOnly()
+		{
+			string marker = Guid.NewGuid().ToString("N");
+			string logPath;
+			using (Process p = Process.GetCurrentProcess())
+				logPath = Path.Combine(BaseSettings.DataPath, string.Format("{0}_{1}.log", p.ProcessName, p.Id));
+
+			FileLogger.Log(FileLoggerLevel.Verbose, "verbose {0}", marker);
+			FileLogger.Log(FileLoggerLevel.Info, "info {0}", marker);
+
+			string text = string.Empty;
+			for (int i = 0; i < 50 && !text.Contains("info " + marker); i++)
+			{
+				Thread.Sleep(100);
+				if (File.Exists(logPath))
+					using (StreamReader reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+						text = reader.ReadToEnd();
+			}
+			Assert.Contains("info " + marker, text);
+			Assert.DoesNotContain("verbose " + marker, text);
+		}
+
+		[Fact]
+		public void FileHelpersRoundTrip()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			List<string> data = new List<string> { "a", "b" };
+
+			BaseSettings.SerializeXml(Path.Combine(folder, "x.xml"), data);
+			Assert.Equal(data, (List<string>) BaseSettings.DeserializeXml(Path.Combine(folder, "x.xml"), typeof(List<string>)));
+			BaseSettings.Serialize(Path.Combine(folder, "x.bin"), data);
+			Assert.Equal(data, (List<string>) BaseSettings.Deserialize(Path.Combine(folder, "x.bin")));
+			Assert.Null(BaseSettings.Deserialize(Path.Combine(folder, "missing.bin")));
+			Assert.Equal("text", BaseSettings.GetStringFromStream(new MemoryStream(Encoding.UTF8.GetBytes("text"))));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void ObfuscateRoundTrips()
+		{
+			string hidden = BaseSettings.Obfuscate("secret");
+			Assert.NotEqual("secret", hidden);
+			Assert.Equal("secret", BaseSettings.DeObfuscate(hidden));
+			Assert.Equal("secret", BaseSettings.Decrypt(BaseSettings.Encrypt("secret", "0123456789abcdef01234567", false), "0123456789abcdef01234567", false));
+		}
+
+		[Fact]
+		public void CreateDirectoryAndAccountName()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			BaseSettings.CreateDirectory(folder);
+			Assert.True(Directory.Exists(folder));
+			Directory.Delete(folder);
+			Assert.Equal("Everyone", BaseSettings.GetNTAccountName(WellKnownSidType.WorldSid));
+		}
+	}
+}
