@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
-using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 using zaltania.SageMCTuner.Lib;
@@ -53,16 +52,8 @@ namespace zaltania.SageMCTuner.Tests
 			FileLogger.Log(FileLoggerLevel.Verbose, "verbose {0}", marker);
 			FileLogger.Log(FileLoggerLevel.Info, "info {0}", marker);
 
-			string text = string.Empty;
-			for (int i = 0; i < 50 && !text.Contains("info " + marker); i++)
-			{
-				Thread.Sleep(100);
-				if (File.Exists(logPath))
-					using (StreamReader reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-						text = reader.ReadToEnd();
-			}
-			Assert.Contains("info " + marker, text);
-			Assert.DoesNotContain("verbose " + marker, text);
+			Assert.True(TunerTests.WaitFor(() => TunerTests.ReadAll(logPath).Contains("info " + marker), 10));
+			Assert.DoesNotContain("verbose " + marker, TunerTests.ReadAll(logPath));
 		}
 
 		[Fact]
