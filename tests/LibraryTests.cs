@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
-using Microsoft.Win32;
 using Xunit;
 using zaltania.SageMCTuner.Lib;
 
@@ -25,19 +24,16 @@ namespace zaltania.SageMCTuner.Tests
 			Assert.False(defaults.PublishGraph);
 			Assert.Equal(FileLoggerLevel.Error | FileLoggerLevel.Important, defaults.LogLevel);
 
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+			using (RegistryRestore settings = new RegistryRestore(SettingsKey))
 			{
-				key.SetValue("MaxWait", 45);
-				try
-				{
-					BaseSettings loaded = new BaseSettings();
-					Assert.Equal(45, loaded.MaxWait);
-					Assert.Contains("MaxWait = 45", loaded.ToString());
-				}
-				finally
-				{
-					key.DeleteValue("MaxWait");
-				}
+				settings.Set("MaxWait", 45);
+				BaseSettings loaded = new BaseSettings();
+				Assert.Equal(45, loaded.MaxWait);
+				Assert.Contains("MaxWait = 45", loaded.ToString());
+
+				loaded.Ports = "7001;7002";
+				loaded.Save();
+				Assert.Equal("7001;7002", new BaseSettings().Ports);
 			}
 		}
 

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Microsoft.Win32;
 using Xunit;
 using zaltania.SageMCTuner.Lib;
 
@@ -20,12 +19,12 @@ namespace zaltania.SageMCTuner.Tests
 		private string _file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mpg");
 		private int _port = FreePort();
 		private MCTuner _tuner = new MCTuner();
+		private RegistryRestore _recording = new RegistryRestore(RecordingKey);
 
 		public TunerTests()
 		{
 			Directory.CreateDirectory(_recordFolder);
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RecordingKey))
-				key.SetValue("RecordPath", _recordFolder);
+			_recording.Set("RecordPath", _recordFolder);
 
 			_tuner.Start(_port);
 			Assert.True(WaitFor(() => Send(_port, "NOOP") == "OK", 30));
@@ -35,8 +34,7 @@ namespace zaltania.SageMCTuner.Tests
 		{
 			Send(_port, "STOP");
 			_tuner.Dispose();
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RecordingKey))
-				key.DeleteValue("RecordPath");
+			_recording.Dispose();
 			Directory.Delete(_recordFolder, true);
 			File.Delete(_file);
 		}
@@ -46,10 +44,10 @@ namespace zaltania.SageMCTuner.Tests
 		{
 			int first = FreePort(), second = FreePort(), pid = 0;
 			string lockFile = _file + ".lock";
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LibraryTests.SettingsKey))
-				key.SetValue("Ports", string.Format("{0};;{1};x", first, second));
+			using (RegistryRestore settings = new RegistryRestore(LibraryTests.SettingsKey))
 			try
 			{
+				settings.Set("Ports", string.Format("{0};;{1};x", first, second));
 				Process.Start("mono-service", string.Format("-d:{0} -l:{1} {0}/SageMCTuner.exe", Common.WorkingDirectory, lockFile)).WaitForExit();
 				Assert.True(WaitFor(() => int.TryParse(File.ReadAllText(lockFile), out pid), 10));
 				Assert.True(WaitFor(() => Send(first, "VERSION") == "1" && Send(second, "VERSION") == "1", 30));
@@ -65,8 +63,6 @@ namespace zaltania.SageMCTuner.Tests
 			{
 				if (pid != 0)
 					Process.Start("kill", pid.ToString()).WaitForExit();
-				using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LibraryTests.SettingsKey))
-					key.DeleteValue("Ports");
 			}
 		}
 
@@ -89,10 +85,19 @@ namespace zaltania.SageMCTuner.Tests
 		}
 
 		[Fact]
-		public void SwitchRecordsIntoNewFile()
+		public void SwitchRecordsMappedChannelIntoNewFile()
 		{
-			Assert.Equal("OK", Send(_port, string.Format("SWITCH 12|{0}", _file)));
-			Assert.True(WaitFor(() => ReadAll(_file).Contains("channel"), 10));
+			Assert.Equal("OK", Send(_port, string.Format("SWITCH 5|{0}", _file)));
+			Assert.True(WaitFor(() => ReadAll(_file).Length > 0, 10));
+			Assert.Contains("channel 105 ", ReadAll(_file));
+		}
+
+		[Fact]
+		public void GetFileSize()
+		{
+			File.WriteAllText(_file, "12345");
+			Assert.Equal("5", Send(_port, "GET_FILE_SIZE " + _file));
+			Assert.Equal("0", Send(_port, "GET_FILE_SIZE " + _file + ".missing"));
 		}
 
 		[Fact]

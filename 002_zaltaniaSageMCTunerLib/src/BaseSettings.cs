@@ -415,7 +415,7 @@ public class BaseSettings
   private Microsoft.Win32.RegistryKey GetKey(bool ForWriting, bool GetParent)
   {
     string subkey = string.Empty;
-    if (System.Runtime.InteropServices.Marshal.SizeOf((object) IntPtr.Zero) == 4 || ForWriting)
+    if (System.Runtime.InteropServices.Marshal.SizeOf((object) IntPtr.Zero) == 4)
     {
       subkey = GetParent || this.keyName == string.Empty ? "SOFTWARE\\zaltania\\SageMCTuner" : string.Format("{0}\\{1}", (object) "SOFTWARE\\zaltania\\SageMCTuner", (object) this.keyName);
     }

@@ -291,7 +291,7 @@ namespace zaltania.SageMCTuner.Lib
 				{
 					command = message.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries)[0];
 
-					string argumentString = message.Replace(command, "");
+					string argumentString = message.Replace(command, "").Trim();
 
 					args = argumentString.Split(new char[] {'|'}, StringSplitOptions.RemoveEmptyEntries);
 
