@@ -50,6 +50,31 @@ namespace zaltania.SageMCTuner.Tests
 
 			Assert.True(TunerTests.WaitFor(() => TunerTests.ReadAll(logPath).Contains("info " + marker), 10));
 			Assert.DoesNotContain("verbose " + marker, TunerTests.ReadAll(logPath));
+
+			FileLogger logger = new MissingFolderLogger();
+			MissingFolderLogger.Swap(ref logger);
+			try
+			{
+				FileLogger.Log(FileLoggerLevel.Error, "lost");
+				Assert.True(System.Threading.Tasks.Task.Run(() => FileLogger.Flush()).Wait(5000));
+			}
+			finally
+			{
+				MissingFolderLogger.Swap(ref logger);
+			}
+		}
+
+		// A logger whose file can't be opened, as its folder is missing
+		private class MissingFolderLogger : FileLogger
+		{
+			protected override string LogName { get { return Path.Combine(Guid.NewGuid().ToString("N"), "x.log"); } }
+
+			public static void Swap(ref FileLogger logger)
+			{
+				FileLogger current = _instance;
+				_instance = logger;
+				logger = current;
+			}
 		}
 
 		[Fact]

@@ -73,7 +73,22 @@ namespace zaltania.SageMCTuner.Tests
 			Assert.Equal(_port.ToString(), Send(_port, "PORT"));
 			Assert.Equal("OK", Send(_port, "NOOP"));
 			Assert.Equal("OK", Send(_port, "UNKNOWN"));
-			Assert.Null(Send(_port, ""));
+
+			// An empty line has no reply; a command may come in pieces, and more may follow on the same connection
+			using (TcpClient client = new TcpClient("127.0.0.1", _port))
+			{
+				client.ReceiveTimeout = 10000;
+				StreamReader reader = new StreamReader(client.GetStream());
+				StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+				foreach (string piece in new string[] { "\r\n", "VERS", "ION\r\n" })
+				{
+					writer.Write(piece);
+					Thread.Sleep(300);
+				}
+				Assert.Equal("1", reader.ReadLine());
+				writer.Write("PORT\r\n");
+				Assert.Equal(_port.ToString(), reader.ReadLine());
+			}
 		}
 
 		[Fact]

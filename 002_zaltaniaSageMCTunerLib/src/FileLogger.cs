@@ -41,15 +41,15 @@ namespace zaltania.SageMCTuner.Lib
 			
 			if (_logLevel != FileLoggerLevel.None) 
 			{
-				_logWriter = new Thread(new ThreadStart(ProcessQueue));
-				_logWriter.IsBackground = true;
-			
-				_logWriter.Start();
-
 				using (System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess()) 
 				{
 					_logName = string.Format("{0}_{1}.log", p.ProcessName, p.Id);
 				}
+
+				_logWriter = new Thread(new ThreadStart(ProcessQueue));
+				_logWriter.IsBackground = true;
+			
+				_logWriter.Start();
 			}
 		}
 		
@@ -81,11 +81,11 @@ namespace zaltania.SageMCTuner.Lib
 		
 		public static void Log(FileLoggerLevel level, string message) 
 		{
-			if (_instance._logLevel == FileLoggerLevel.None) 
-				return;
-			
 			lock (_instance._logMe.SyncRoot) 
 			{
+				if (_instance._logLevel == FileLoggerLevel.None) 
+					return;
+			
 				_instance._logMe.Enqueue(new LogMessage(level, message));
 				_instance._mrLogWait.Set();
 	        }
@@ -169,6 +169,13 @@ namespace zaltania.SageMCTuner.Lib
 			catch(Exception e) 
 			{
 				Console.WriteLine(e.Message);
+
+				// The log can't be written: stop queueing, so the queue doesn't grow and Flush returns
+				lock (_logMe.SyncRoot) 
+				{
+					_logLevel = FileLoggerLevel.None;
+					_logMe.Clear();
+				}
 			}
 #pragma warning restore
 			finally 

@@ -127,7 +127,7 @@ namespace zaltania.SageMCTuner.Lib
 									builder = new StringBuilder();
 								}
 							}
-							while (workerSocket.Available > 0);
+							while (bytesRead > 0);
 
 							workerSocket.Shutdown(SocketShutdown.Both);
 							workerSocket.Disconnect(true);
