@@ -20,10 +20,10 @@ public class BaseSettings
   {
     get
     {
-      string str = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SageMCTuner");
-      if (!System.IO.Directory.Exists(str))
-        CreateDirectory(str);
-      return str;
+      string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SageMCTuner");
+      if (!System.IO.Directory.Exists(path))
+        CreateDirectory(path);
+      return path;
     }
   }
   public static string BinPath => System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -35,7 +35,7 @@ public class BaseSettings
       try
       {
         registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Media Center\\Service\\Recording");
-        return registryKey != null ? (string) registryKey.GetValue("RecordPath", (object) "") : string.Empty;
+        return registryKey != null ? (string) registryKey.GetValue("RecordPath", "") : string.Empty;
       }
       finally
       {
@@ -93,18 +93,18 @@ public class BaseSettings
     if (System.IO.Directory.Exists(DirectoryPath))
       return;
     System.Security.AccessControl.DirectorySecurity securityObject = new System.Security.AccessControl.DirectorySecurity();
-    System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, (System.Security.Principal.SecurityIdentifier) null);
+    System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
     securityObject.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.InheritanceFlags.None, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
     securityObject.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.ReadAndExecute, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.InheritOnly, System.Security.AccessControl.AccessControlType.Allow));
     System.IO.Directory.CreateDirectory(DirectoryPath, securityObject);
   }
 
-  public static string GetNTAccountName(System.Security.Principal.WellKnownSidType knownSid) => ((System.Security.Principal.NTAccount) new System.Security.Principal.SecurityIdentifier(knownSid, (System.Security.Principal.SecurityIdentifier) null).Translate(typeof (System.Security.Principal.NTAccount))).Value;
+  public static string GetNTAccountName(System.Security.Principal.WellKnownSidType knownSid) => ((System.Security.Principal.NTAccount) new System.Security.Principal.SecurityIdentifier(knownSid, null).Translate(typeof (System.Security.Principal.NTAccount))).Value;
 
   public static void SetEveryonePermission(string pathToFile)
   {
     System.Security.AccessControl.FileSecurity accessControl = System.IO.File.GetAccessControl(pathToFile);
-    accessControl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, (System.Security.Principal.SecurityIdentifier) null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+    accessControl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
     System.IO.File.SetAccessControl(pathToFile, accessControl);
   }
 
@@ -118,13 +118,13 @@ public class BaseSettings
   public static object DeserializeXml(string FilePath, Type objType)
   {
     if (!System.IO.File.Exists(FilePath))
-      return (object) null;
-    System.IO.FileStream stream1 = (System.IO.FileStream) null;
+      return null;
+    System.IO.FileStream stream = null;
     try
     {
-      stream1 = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+      stream = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
       System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(objType);
-      return xmlSerializer.Deserialize(System.Xml.XmlReader.Create((System.IO.Stream) stream1, new System.Xml.XmlReaderSettings() { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null }));
+      return xmlSerializer.Deserialize(System.Xml.XmlReader.Create(stream, new System.Xml.XmlReaderSettings() { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null }));
     }
     catch (Exception ex)
     {
@@ -132,20 +132,20 @@ public class BaseSettings
     }
     finally
     {
-      stream1?.Close();
+      stream?.Close();
     }
   }
 
   public static object Deserialize(string FilePath)
   {
     if (!System.IO.File.Exists(FilePath))
-      return (object) null;
-    System.IO.FileStream stream = (System.IO.FileStream) null;
+      return null;
+    System.IO.FileStream stream = null;
     try
     {
       stream = new System.IO.FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
       System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binaryFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-      return binaryFormatter.Deserialize((System.IO.Stream) stream);
+      return binaryFormatter.Deserialize(stream);
     }
     catch (Exception ex)
     {
@@ -161,18 +161,18 @@ public class BaseSettings
 
   public static void SerializeXml(string FilePath, object objToSerialize, bool CheckAccess)
   {
-    System.IO.FileStream stream = (System.IO.FileStream) null;
+    System.IO.FileStream stream = null;
     try
     {
       if (CheckAccess)
         BaseSettings.CheckWriteAccess(FilePath);
       stream = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
       System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(objToSerialize.GetType());
-      xmlSerializer.Serialize((System.IO.Stream) stream, objToSerialize);
+      xmlSerializer.Serialize(stream, objToSerialize);
     }
     catch (System.Security.SecurityException ex)
     {
-      throw new System.Security.SecurityException("Write Access Denied", (Exception) ex);
+      throw new System.Security.SecurityException("Write Access Denied", ex);
     }
     catch (Exception ex)
     {
@@ -186,17 +186,17 @@ public class BaseSettings
 
   public static void Serialize(string FilePath, object objToSerialize)
   {
-    System.IO.FileStream stream = (System.IO.FileStream) null;
+    System.IO.FileStream stream = null;
     try
     {
       BaseSettings.CheckWriteAccess(FilePath);
       stream = new System.IO.FileStream(FilePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
       System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binaryFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-      binaryFormatter.Serialize((System.IO.Stream) stream, objToSerialize);
+      binaryFormatter.Serialize(stream, objToSerialize);
     }
     catch (System.Security.SecurityException ex )
     {
-      throw new System.Security.SecurityException("Write Access Denied", (Exception) ex );
+      throw new System.Security.SecurityException("Write Access Denied", ex );
     }
     catch (Exception ex)
     {
@@ -222,20 +222,20 @@ public class BaseSettings
   public static string Encrypt(string toEncrypt, string key, bool useHashing)
   {
     byte[] bytes = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
-    byte[] key1;
+    byte[] keyArray;
     if (useHashing)
     {
       using (System.Security.Cryptography.MD5CryptoServiceProvider cryptoServiceProvider = new System.Security.Cryptography.MD5CryptoServiceProvider())
       {
-        byte[] bytes1 = System.Text.Encoding.UTF8.GetBytes(key);
-        key1 = cryptoServiceProvider.ComputeHash(bytes1);
+        byte[] keyBytes = System.Text.Encoding.UTF8.GetBytes(key);
+        keyArray = cryptoServiceProvider.ComputeHash(keyBytes);
       }
     }
     else
-      key1 = System.Text.Encoding.UTF8.GetBytes(key);
+      keyArray = System.Text.Encoding.UTF8.GetBytes(key);
     using (System.Security.Cryptography.TripleDESCryptoServiceProvider cryptoServiceProvider = new System.Security.Cryptography.TripleDESCryptoServiceProvider())
     {
-      cryptoServiceProvider.Key = key1;
+      cryptoServiceProvider.Key = keyArray;
       cryptoServiceProvider.Mode = System.Security.Cryptography.CipherMode.ECB;
       cryptoServiceProvider.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
       byte[] encrypted = cryptoServiceProvider.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length);
@@ -246,20 +246,20 @@ public class BaseSettings
   public static string Decrypt(string toDecrypt, string key, bool useHashing)
   {
     byte[] buffer = Convert.FromBase64String(toDecrypt);
-    byte[] key1;
+    byte[] keyArray;
     if (useHashing)
     {
       using (System.Security.Cryptography.MD5CryptoServiceProvider cryptoServiceProvider = new System.Security.Cryptography.MD5CryptoServiceProvider())
       {
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(key);
-        key1 = cryptoServiceProvider.ComputeHash(bytes);
+        byte[] keyBytes = System.Text.Encoding.UTF8.GetBytes(key);
+        keyArray = cryptoServiceProvider.ComputeHash(keyBytes);
       }
     }
     else
-      key1 = System.Text.Encoding.UTF8.GetBytes(key);
+      keyArray = System.Text.Encoding.UTF8.GetBytes(key);
     using (System.Security.Cryptography.TripleDESCryptoServiceProvider cryptoServiceProvider = new System.Security.Cryptography.TripleDESCryptoServiceProvider())
     {
-      cryptoServiceProvider.Key = key1;
+      cryptoServiceProvider.Key = keyArray;
       cryptoServiceProvider.Mode = System.Security.Cryptography.CipherMode.ECB;
       cryptoServiceProvider.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
       return System.Text.Encoding.UTF8.GetString(cryptoServiceProvider.CreateDecryptor().TransformFinalBlock(buffer, 0, buffer.Length));
@@ -286,30 +286,30 @@ public class BaseSettings
   public void Load()
   {
     Type type = this.GetType();
-    Microsoft.Win32.RegistryKey regKey = (Microsoft.Win32.RegistryKey) null;
-    Microsoft.Win32.RegistryKey parentKey = (Microsoft.Win32.RegistryKey) null;
+    Microsoft.Win32.RegistryKey parentKey = null;
+    Microsoft.Win32.RegistryKey childKey = null;
     System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
     try
     {
-      regKey = this.GetKey(false, true);
-      parentKey = this.GetKey(false, false);
+      parentKey = this.GetKey(false, true);
+      childKey = this.GetKey(false, false);
       foreach (System.Reflection.PropertyInfo property in type.GetProperties())
       {
         SaveInRegistry[] customAttributes = (SaveInRegistry[]) property.GetCustomAttributes(typeof (SaveInRegistry), true);
         if (customAttributes.Length > 0)
         {
           SaveInRegistry saveInRegistry = customAttributes[0];
-          object obj = (object) null;
-          stringBuilder.AppendFormat("Name: {0}", (object) property.Name);
+          object obj = null;
+          stringBuilder.AppendFormat("Name: {0}", property.Name);
           if (property.DeclaringType == this.GetType())
           {
             stringBuilder.Append("Declaring Type ");
-            obj = parentKey != null ? parentKey.GetValue(property.Name, saveInRegistry.DefaultValue) : saveInRegistry.DefaultValue;
+            obj = childKey != null ? childKey.GetValue(property.Name, saveInRegistry.DefaultValue) : saveInRegistry.DefaultValue;
           }
           else
           {
             stringBuilder.Append("Parent Type ");
-            obj = regKey != null ? regKey.GetValue(property.Name, saveInRegistry.DefaultValue) : saveInRegistry.DefaultValue;
+            obj = parentKey != null ? parentKey.GetValue(property.Name, saveInRegistry.DefaultValue) : saveInRegistry.DefaultValue;
           }
           stringBuilder.AppendFormat("pVal: {0} ", obj);
           if (property.PropertyType.BaseType == typeof (System.Enum))
@@ -324,12 +324,12 @@ public class BaseSettings
             if (obj != null)
             {
               if (obj.GetType() == typeof (string))
-                obj = (object) new string[1]
+                obj = new string[1]
                 {
                   Convert.ToString(obj)
                 };
               else if (obj.GetType() == typeof (byte))
-                obj = (object) new byte[1]
+                obj = new byte[1]
                 {
                   Convert.ToByte(obj)
                 };
@@ -344,7 +344,7 @@ public class BaseSettings
           }
           stringBuilder.AppendFormat("Set Start: {0} ", obj);
           if (obj != null)
-            property.SetValue((object) this, obj, (object[]) null);
+            property.SetValue(this, obj, null);
           stringBuilder.AppendFormat("Set End: {0} ", obj);
           stringBuilder = new System.Text.StringBuilder();
         }
@@ -352,15 +352,15 @@ public class BaseSettings
     }
     finally
     {
+      childKey?.Close();
       parentKey?.Close();
-      regKey?.Close();
     }
   }
 
   public void Save()
   {
     Type type = this.GetType();
-    Microsoft.Win32.RegistryKey key = (Microsoft.Win32.RegistryKey) null;
+    Microsoft.Win32.RegistryKey key = null;
     try
     {
       key = this.GetKey(true, false);
@@ -371,32 +371,32 @@ public class BaseSettings
           SaveInRegistry[] customAttributes = (SaveInRegistry[]) property.GetCustomAttributes(typeof (SaveInRegistry), true);
           if (customAttributes.Length > 0)
           {
-            object obj = property.GetValue((object) this, (object[]) null);
+            object obj = property.GetValue(this, null);
             SaveInRegistry saveInRegistry = customAttributes[0];
-            bool flag = true;
+            bool isDefault = true;
             if (obj.GetType().BaseType == typeof (Array))
             {
-              Array array1 = (Array) obj;
+              Array array = (Array) obj;
               Array defaultValue = (Array) saveInRegistry.DefaultValue;
-              if (defaultValue == null || array1.Length != defaultValue.Length)
+              if (defaultValue == null || array.Length != defaultValue.Length)
               {
-                flag = false;
+                isDefault = false;
               }
               else
               {
-                for (int index = 0; index < array1.Length; ++index)
+                for (int index = 0; index < array.Length; ++index)
                 {
-                  if (array1.GetValue(index).ToString() != defaultValue.GetValue(index).ToString())
-                    flag = false;
+                  if (array.GetValue(index).ToString() != defaultValue.GetValue(index).ToString())
+                    isDefault = false;
                 }
               }
             }
             else
-              flag = saveInRegistry.DefaultValue == obj;
-            if (!flag || saveInRegistry.AlwaysSave)
+              isDefault = saveInRegistry.DefaultValue == obj;
+            if (!isDefault || saveInRegistry.AlwaysSave)
             {
               if (property.PropertyType == typeof (bool))
-                key.SetValue(property.Name, (object) System.Convert.ToInt32((bool)obj));
+                key.SetValue(property.Name, System.Convert.ToInt32((bool)obj));
               else
                 key.SetValue(property.Name, obj);
             }
@@ -415,13 +415,13 @@ public class BaseSettings
   private Microsoft.Win32.RegistryKey GetKey(bool ForWriting, bool GetParent)
   {
     string subkey = string.Empty;
-    if (System.Runtime.InteropServices.Marshal.SizeOf((object) IntPtr.Zero) == 4)
+    if (System.Runtime.InteropServices.Marshal.SizeOf(IntPtr.Zero) == 4)
     {
-      subkey = GetParent || this.keyName == string.Empty ? "SOFTWARE\\zaltania\\SageMCTuner" : string.Format("{0}\\{1}", (object) "SOFTWARE\\zaltania\\SageMCTuner", (object) this.keyName);
+      subkey = GetParent || this.keyName == string.Empty ? REG_KEY : string.Format("{0}\\{1}", REG_KEY, this.keyName);
     }
     else
     {
-      subkey = GetParent || this.keyName == string.Empty ? "SOFTWARE\\Wow6432Node\\zaltania\\SageMCTuner" : string.Format("{0}\\{1}", (object) "SOFTWARE\\Wow6432Node\\zaltania\\SageMCTuner", (object) this.keyName);
+      subkey = GetParent || this.keyName == string.Empty ? REG_KEY_X64 : string.Format("{0}\\{1}", REG_KEY_X64, this.keyName);
     }
     Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subkey, ForWriting);
     if (key == null && ForWriting)
@@ -437,8 +437,8 @@ public class BaseSettings
     {
       if (property.DeclaringType == type)
       {
-        object obj = property.GetValue((object) this, (object[]) null);
-        stringBuilder.AppendFormat("{0} = {1}{2}", (object) property.Name, obj, (object) Environment.NewLine);
+        object obj = property.GetValue(this, null);
+        stringBuilder.AppendFormat("{0} = {1}{2}", property.Name, obj, Environment.NewLine);
       }
     }
     return stringBuilder.ToString();
