@@ -7,7 +7,7 @@ namespace zaltania.SageMCTuner.Lib
 	/// </summary>
 	public class Client : ISBEConvert, IDisposable
 	{
-		private ISBEConvert obj;
+		private ISBEConvert convertor;
 		private bool disposed;
 
 		private string key;
@@ -22,11 +22,11 @@ namespace zaltania.SageMCTuner.Lib
 		{
 			int tries = 0;
 			
-			while (obj == null)
+			while (convertor == null)
 			{
 				try 
 				{
-					obj = (ISBEConvert) Activator.GetObject(typeof(ISBEConvert), string.Format("ipc://SBEConvertChannel{0}/SBEConvertObj.rem", key));
+					convertor = (ISBEConvert) Activator.GetObject(typeof(ISBEConvert), string.Format("ipc://SBEConvertChannel{0}/SBEConvertObj.rem", key));
 				} 
 				catch(Exception e) 
 				{
@@ -44,31 +44,31 @@ namespace zaltania.SageMCTuner.Lib
 		{
 			GetChannel();
 			
-			return obj.LoadFile(sourcePath, targetPath);
+			return convertor.LoadFile(sourcePath, targetPath);
 		}
 
 		public int Stop()
 		{
 			GetChannel();
-			return obj.Stop();
+			return convertor.Stop();
 		}
 
 		public double GetPosition()
 		{
 			GetChannel();
-			return obj.GetPosition();
+			return convertor.GetPosition();
 		}
 
 		public double GetDuration()
 		{
 			GetChannel();
-			return obj.GetDuration();
+			return convertor.GetDuration();
 		}
 
 		public PlayState GetPlayState()
 		{
 			GetChannel();
-			return obj.GetPlayState();
+			return convertor.GetPlayState();
 		}
 		
 		public void Close()
@@ -80,7 +80,7 @@ namespace zaltania.SageMCTuner.Lib
 		public long GetSize()
 		{
 			GetChannel();
-			return obj.GetSize();
+			return convertor.GetSize();
 		}
 		
 		public bool IsAlive()
@@ -89,7 +89,7 @@ namespace zaltania.SageMCTuner.Lib
 			{
 				GetChannel();
 
-				return obj.IsAlive();
+				return convertor.IsAlive();
 			}
 			catch(Exception e)
 			{
@@ -108,14 +108,14 @@ namespace zaltania.SageMCTuner.Lib
 				{
 					try
 					{
-						if (obj != null)
+						if (convertor != null)
 						{
-							obj.Close();
+							convertor.Close();
 						}
 					}
 					catch {}
 
-					obj = null;
+					convertor = null;
 					
 					disposed = true;
 				}

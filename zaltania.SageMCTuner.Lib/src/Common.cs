@@ -16,16 +16,16 @@ namespace zaltania.SageMCTuner.Lib
 
 			FileLogger.Log(FileLoggerLevel.Verbose, "LaunchConvert: {0}", key);
 
-			using (Process entryPoint = new System.Diagnostics.Process())
+			using (Process process = new System.Diagnostics.Process())
 			{
-				entryPoint.StartInfo.Arguments = key;
-				entryPoint.StartInfo.FileName = "SBEConvert.exe";
-				entryPoint.StartInfo.WorkingDirectory = Common.WorkingDirectory;
-				entryPoint.StartInfo.UseShellExecute = true;
+				process.StartInfo.Arguments = key;
+				process.StartInfo.FileName = "SBEConvert.exe";
+				process.StartInfo.WorkingDirectory = Common.WorkingDirectory;
+				process.StartInfo.UseShellExecute = true;
 
 				FileLogger.Log(FileLoggerLevel.Info, "WorkingDirectory: {0}", Common.WorkingDirectory);
 
-				entryPoint.Start();
+				process.Start();
 				FileLogger.Log(FileLoggerLevel.Verbose, "Post Start: {0}");
 			}
 			

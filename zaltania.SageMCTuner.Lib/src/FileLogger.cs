@@ -93,7 +93,7 @@ namespace zaltania.SageMCTuner.Lib
 		
 		public static void Flush() 
 		{
-			while (!false) 
+			while (true) 
 			{
 				Thread.Sleep(100);    
 				

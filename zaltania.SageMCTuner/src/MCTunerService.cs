@@ -9,7 +9,7 @@ namespace zaltania.SageMCTuner
     public class MCTunerService : System.ServiceProcess.ServiceBase
     {
         private IContainer components = null;
-        BaseSettings ss = new BaseSettings();
+        BaseSettings settings = new BaseSettings();
 
         List<MCTuner> tuners = new List<MCTuner>();
         public MCTunerService()
@@ -24,7 +24,7 @@ namespace zaltania.SageMCTuner
             {
                 FileLogger.Log(FileLoggerLevel.Info, "SageMCTuner Service start");
 
-                string ports = ss.Ports;
+                string ports = settings.Ports;
                 // Empty segments are dropped, so "8271;;8272;" starts two tuners and an empty
                 // setting starts none.
                 foreach (string port in ports.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
